@@ -87,13 +87,18 @@ namespace ModulesService.Tests
             return count;
         }
 
-        public void WaitFor(string text, int count = 1, int seconds = 30)
+        public static bool WaitUntil(Func<bool> condition)
         {
-            for (var i = 0; i < seconds * 5 && Count(text) < count; i++)
+            for (var i = 0; i < 150 && !condition(); i++)
             {
                 Thread.Sleep(200);
             }
-            Assert.True(Count(text) >= count, String.Format("'{0}' not logged {1} times:\n{2}", text, count, Log));
+            return condition();
+        }
+
+        public void WaitFor(string text, int count = 1)
+        {
+            Assert.True(WaitUntil(() => Count(text) >= count), String.Format("'{0}' not logged {1} times:\n{2}", text, count, Log));
         }
 
         public void Dispose()
@@ -118,7 +123,11 @@ namespace ModulesService.Tests
         private void DeleteWatchdogFiles()
         {
             var watchdog_directory = Helper.GetWatchdogDirectory();
-            foreach (var name in _names.Where(name => Directory.Exists(watchdog_directory)))
+            if (!Directory.Exists(watchdog_directory))
+            {
+                return;
+            }
+            foreach (var name in _names)
             {
                 foreach (var file in Directory.GetFiles(watchdog_directory, name + "*Module"))
                 {

@@ -28,11 +28,7 @@ namespace ModulesService.Tests
                 run.WaitFor("'ServiceA' stopped");
                 run.WaitFor("'ServiceB' stopped");
                 run.WaitFor("Service stopped");
-                for (var i = 0; i < 50 && File.Exists(lock_file); i++)
-                {
-                    System.Threading.Thread.Sleep(200);
-                }
-                Assert.False(File.Exists(lock_file));
+                Assert.True(ServiceRun.WaitUntil(() => !File.Exists(lock_file)));
             }
         }
     }
