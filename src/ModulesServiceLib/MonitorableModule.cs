@@ -59,9 +59,9 @@ namespace ModulesServiceLib
                         m_module = new Process();
                         m_module.StartInfo = start_process_info;
                         m_module.EnableRaisingEvents = true;
-                        this.m_running = true;
                         m_module.Exited += new EventHandler(this.m_module_Exited);
                         m_module.Start();
+                        this.m_running = true;
                         Logger.Log(String.Format("'{0}' started", DisplayName));
 
                         {

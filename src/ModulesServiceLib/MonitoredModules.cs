@@ -11,6 +11,7 @@ namespace ModulesServiceLib
         private System.Timers.Timer _restartHandlerTimer;
         private List<MonitorableModule> MonitorObjects = new List<MonitorableModule>();
         private readonly Configuration _configuration;
+        private readonly object _restart_lock = new object();
         private string _output_path;
 
         public MonitoredModules(Configuration configuration)
@@ -53,9 +54,13 @@ namespace ModulesServiceLib
 
         public void Stop()
         {
-            if (_restartHandlerTimer != null)
+            // waits for a restart under way, so none starts the modules again after this stop
+            lock (_restart_lock)
             {
-                _restartHandlerTimer.Stop();
+                if (_restartHandlerTimer != null)
+                {
+                    _restartHandlerTimer.Stop();
+                }
             }
             var items = new List<MonitorableModule>(MonitorObjects);
             items.Reverse();
@@ -82,9 +87,17 @@ namespace ModulesServiceLib
         }
         public void Restart()
         {
-            Logger.Log(String.Format("restarting all modules"));
-            Stop();
-            Start();
+            lock (_restart_lock)
+            {
+                // a stop came first: the modules stay stopped
+                if (!_restartHandlerTimer.Enabled)
+                {
+                    return;
+                }
+                Logger.Log(String.Format("restarting all modules"));
+                Stop();
+                Start();
+            }
         }
         public void RestartHandler(Object source, ElapsedEventArgs e)
         {

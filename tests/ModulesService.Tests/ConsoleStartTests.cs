@@ -61,6 +61,23 @@ namespace ModulesService.Tests
         }
 
         [Fact]
+        public void ModuleThatFailsToStartRestartsAllAndAStopWaitsForTheRestart()
+        {
+            using (var run = new ServiceRun(Ports, ("NoExecutable", "NoExecutable"), ("Restarted", "Restarted")))
+            {
+                var config = Path.Combine(run.Folder, "ModulesService.exe.config");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("\"NoExecutable\" executable=\"Module.exe\"", "\"NoExecutable\" executable=\"Missing.exe\""));
+                var service = run.StartConsole("");
+                run.WaitFor("module NoExecutable not running, restart needed");
+                service.StandardInput.WriteLine();
+                Assert.True(service.WaitForExit(30000));
+                Assert.Equal(0, service.ExitCode);
+                // the module started again by the restart is stopped too
+                Assert.Equal(2, run.Count("'Restarted' stopped"));
+            }
+        }
+
+        [Fact]
         public void WatchdogKillsOnStaleRunningOrOldOtherContentOnly()
         {
             var watchdog_directory = Helper.GetWatchdogDirectory();
