@@ -12,16 +12,16 @@ namespace ModulesServiceLib
             _is_service = is_service;
             // read configuration to get monitored modules
             var file_name = @"ModulesService.exe.config";
-            var watch_path = Helper.GetDirectoryOfService();
-            var path = Path.Combine(watch_path, file_name);
+            var service_path = Helper.GetDirectoryOfService();
+            var path = Path.Combine(service_path, file_name);
             try
             {
-                if (Directory.Exists(watch_path) && File.Exists(path))
+                if (Directory.Exists(service_path) && File.Exists(path))
                 {
                     var map = new ExeConfigurationFileMap
                                   {
-                                      LocalUserConfigFilename = Path.Combine(watch_path, file_name),
-                                      ExeConfigFilename = Path.Combine(watch_path, file_name)
+                                      LocalUserConfigFilename = Path.Combine(service_path, file_name),
+                                      ExeConfigFilename = Path.Combine(service_path, file_name)
                                   };
                     _configuration = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
                 }
