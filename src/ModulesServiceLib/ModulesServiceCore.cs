@@ -37,10 +37,10 @@ namespace ModulesServiceLib
             try
             {
                 // read port may be overriden in configuration
-                var read_port_setting = GetSetting("broker_port");
-                if (!Int32.TryParse(read_port_setting, out _broker_port))
+                var broker_port_setting = GetSetting("broker_port");
+                if (!Int32.TryParse(broker_port_setting, out _broker_port))
                 {
-                    throw new Exception(string.Format("{0} is not a valid port number for the broker", read_port_setting));
+                    throw new Exception(string.Format("{0} is not a valid port number for the broker", broker_port_setting));
                 }
                 int user_module_port;
                 var user_module_setting = GetSetting("user_module_port");
